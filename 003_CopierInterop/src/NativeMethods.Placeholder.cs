@@ -1,0 +1,10 @@
+namespace Copier.Interop;
+
+public static class NativeMethodsPlaceholder
+{
+    /// <summary>
+    /// A constant string only; this class holds no native declarations.
+    /// </summary>
+    public const string Notes =
+        "See NativeMethods.cs; docs/agents/windows.md and windows-platform-spec M0+.";
+}
