@@ -124,10 +124,10 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
     public uint ToNativeModifiers()
     {
         uint flags = 0;
-        if (Modifiers.HasFlag(ModifierKeys.Alt)) flags |= Copier.Interop.NativeWin32.MOD_ALT;
-        if (Modifiers.HasFlag(ModifierKeys.Control)) flags |= Copier.Interop.NativeWin32.MOD_CONTROL;
-        if (Modifiers.HasFlag(ModifierKeys.Shift)) flags |= Copier.Interop.NativeWin32.MOD_SHIFT;
-        if (Modifiers.HasFlag(ModifierKeys.Windows)) flags |= Copier.Interop.NativeWin32.MOD_WIN;
+        if (Modifiers.HasFlag(ModifierKeys.Alt)) flags |= Copier.Interop.NativeMethods.MOD_ALT;
+        if (Modifiers.HasFlag(ModifierKeys.Control)) flags |= Copier.Interop.NativeMethods.MOD_CONTROL;
+        if (Modifiers.HasFlag(ModifierKeys.Shift)) flags |= Copier.Interop.NativeMethods.MOD_SHIFT;
+        if (Modifiers.HasFlag(ModifierKeys.Windows)) flags |= Copier.Interop.NativeMethods.MOD_WIN;
         return flags;
     }
 

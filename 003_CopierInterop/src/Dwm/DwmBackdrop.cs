@@ -2,19 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace Copier.Interop.Dwm;
 
-/// <summary>
-/// Numeric values are passed straight to DWM as the system backdrop attribute, so they must not be
-/// renumbered.
-/// </summary>
-public enum SystemBackdropType
-{
-    None = 1,
-    Mica = 2,
-    Acrylic = 3,
-    /// <summary>剪贴板 / 短命浮层推荐底材。</summary>
-    TransientWindow = 4,
-}
-
 public static class DwmBackdrop
 {
     private const int DwmwaWindowCornerPreference = 33;
