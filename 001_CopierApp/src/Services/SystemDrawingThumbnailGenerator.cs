@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
 using Copier.Core.Capture;
 
 namespace Copier.App.Services;

@@ -327,6 +327,22 @@ public partial class IslandWindow : Window
         }
     }
 
+    private static T? FindVisualChild<T>(DependencyObject root) where T : DependencyObject
+    {
+        var count = VisualTreeHelper.GetChildrenCount(root);
+        for (var i = 0; i < count; i++)
+        {
+            var child = VisualTreeHelper.GetChild(root, i);
+            if (child is T match)
+                return match;
+            var nested = FindVisualChild<T>(child);
+            if (nested != null)
+                return nested;
+        }
+
+        return null;
+    }
+
     private static IEnumerable<Border> EnumerateClipChrome(DependencyObject root)
     {
         var count = VisualTreeHelper.GetChildrenCount(root);
