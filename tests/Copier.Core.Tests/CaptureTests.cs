@@ -124,14 +124,17 @@ public class CaptureTests
     public void LongContentIsCutToTheLimitsAndFlagged()
     {
         using var dir = new TempDir();
-        var (pipeline, repo, _, _) = Create(dir, new CaptureLimits { MaxPlainChars = 10, PreviewMaxChars = 4, MaxFilePaths = 1 });
+        var (pipeline, repo, _, _) = Create(dir, new CaptureLimits { MaxPlainChars = 10, PreviewMaxChars = 4, MaxFilePaths = 1, MaxFileContentHashBytes = 4 });
 
         var text = Capture(pipeline, repo, new CaptureEvent { PlainText = "abcdefghijklmnop", OccurredAtMs = 1 });
         Assert.Equal(("abcdefghij", "abcd…", CaptureFlags.TruncatedText), (text.PlainText, text.PreviewText, text.CaptureFlags));
 
-        var files = Capture(pipeline, repo, new CaptureEvent { FilePaths = new[] { dir.File("x"), dir.File("y") }, OccurredAtMs = 2 });
+        var big = dir.File("big.bin");
+        File.WriteAllText(big, "0123456789");
+        var files = Capture(pipeline, repo, new CaptureEvent { FilePaths = new[] { big, dir.File("missing") }, OccurredAtMs = 2 });
         Assert.Equal(CaptureFlags.TruncatedFiles, files.CaptureFlags);
-        Assert.False(Assert.Single(files.FileEntries!).ExistsAtCapture);
+        var entry = Assert.Single(files.FileEntries!);
+        Assert.Equal((true, 10L, (string?)null), (entry.ExistsAtCapture, entry.SizeBytes, entry.ContentSha256));
     }
 
     [Theory]

@@ -56,6 +56,20 @@ public class SealedHistoryTests
     }
 
     [Fact]
+    public void AWorkingFileLeftByAFailedSealIsKeptOverTheOlderSealedCopy()
+    {
+        using var dir = new TempDir();
+        WriteHistoryAndClose(dir, "sealed clip");
+        var attempt = Open(dir);
+        attempt.Repository!.TryUpsert(Clips.Text("newer clip", 2), out _);
+        ((SqliteHistoryRepository)attempt.Repository).Dispose();
+
+        var again = Open(dir);
+        Assert.Equal(new[] { "newer clip", "sealed clip" }, again.Repository!.Search("clip").Select(i => i.PlainText));
+        again.Disposable!.Dispose();
+    }
+
+    [Fact]
     public void ACorruptMasterKeyFileIsReportedNotThrown()
     {
         using var dir = new TempDir();
