@@ -12,7 +12,7 @@ public class SealedHistoryTests
     private static void WriteHistoryAndClose(TempDir dir, string text)
     {
         var attempt = Open(dir);
-        Assert.True(attempt.Report.IsOk, attempt.Report.Detail);
+        Assert.True(attempt.Report.IsOk, attempt.Report.UserMessageZh);
         Assert.True(attempt.Repository!.TryUpsert(Clips.Text(text, 1), out _));
         attempt.Disposable!.Dispose();
     }

@@ -8,8 +8,8 @@ namespace Copier.Core.Storage;
 /// </summary>
 public static class AesGcmEnvelope
 {
-    public const byte Version = 1;
-    public const int HeaderLength = MagicLength + 1 + NonceLength + TagLength;
+    private const byte Version = 1;
+    private const int HeaderLength = MagicLength + 1 + NonceLength + TagLength;
     private const int MagicLength = 8;
     private const int NonceLength = 12;
     private const int TagLength = 16;

@@ -18,8 +18,6 @@ public sealed class BlobStore
         Directory.CreateDirectory(_root);
     }
 
-    public string RootDirectory => _root;
-
     /// <summary>Writes the bytes once per content: the same bytes of the same kind share one file.</summary>
     public BlobMeta Put(byte[] bytes, string kind, string extension)
     {

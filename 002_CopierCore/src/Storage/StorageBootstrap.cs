@@ -18,8 +18,6 @@ public sealed class StorageOpenReport
 
     /// <summary>The message shown to the user when the history could not be opened.</summary>
     public string? UserMessageZh { get; init; }
-
-    public string? Detail { get; init; }
 }
 
 public sealed class StorageOpenAttempt
@@ -104,7 +102,6 @@ public static class StorageBootstrap
             {
                 Result = result,
                 UserMessageZh = message + "\n" + ex.Message,
-                Detail = ex.ToString(),
             },
         };
 }
