@@ -45,8 +45,8 @@ public sealed class WindowPlacementService
         window.Width = Fit(width, window.MinWidth, Math.Min(window.MaxWidth, area.Width - 2 * Margin));
         window.Height = Math.Min(FollowHeight, area.Height - 2 * Margin);
         // Below and to the right of the cursor, kept inside the work area.
-        window.Left = Math.Clamp(cursorX + Margin, area.Left + Margin, area.Right - Margin - window.Width);
-        window.Top = Math.Clamp(cursorY + Margin, area.Top + Margin, area.Bottom - Margin - window.Height);
+        window.Left = Fit(cursorX + Margin, area.Left + Margin, area.Right - Margin - window.Width);
+        window.Top = Fit(cursorY + Margin, area.Top + Margin, area.Bottom - Margin - window.Height);
     }
 
     /// <summary>Sets the width limits, and the width itself when one is given.</summary>
