@@ -365,6 +365,12 @@ public sealed class IslandShellController : IDisposable
         try
         {
             PrepareIslandForInject();
+            bool stay = false;
+            // A settings read that throws counts as single-paste mode, so focus stays with the
+            // target and the island is hidden before the target gets the focus back.
+            try { stay = _settings().ContinuousPaste; }
+            catch { /* ignore */ }
+            if (!stay) HideForInject();
 
             var paste = PasteItemFactory.ForPaste(row.Item, plainTextOnly);
             _focusKeeper.InvalidateIfStale();
@@ -402,12 +408,6 @@ public sealed class IslandShellController : IDisposable
                 if (!string.IsNullOrEmpty(_viewModel.StatusText) && !_viewModel.HistoryNotPersisted)
                     _viewModel.StatusText = string.Empty;
                 ScheduleDeferredListRefresh();
-                bool stay = false;
-                // A settings read that throws counts as single-paste mode, so focus stays with the
-                // target.
-                try { stay = _settings().ContinuousPaste; }
-                catch { /* ignore */ }
-
                 if (stay)
                 {
                     AppDiag.Log("StayOpenAfterPaste continuous → Activate + FocusList (no Topmost thrash)");
