@@ -663,8 +663,6 @@ public partial class IslandWindow : Window
     private bool TryCycleTypeFilterWithShiftArrow(KeyEventArgs e)
     {
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
-        if (key is not (Key.Left or Key.Right or Key.Up or Key.Down))
-            return false;
         // The && binds tighter than "or" in the pattern test, so this reads as: search is focused,
         // the key is Left or Right, and the text is not empty. In that case the arrows move the
         // caret instead of cycling filters. Up and Down always reach the hotkey check.
