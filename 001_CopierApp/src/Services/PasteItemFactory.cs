@@ -1,3 +1,4 @@
+using Copier.Core.Capture;
 using Copier.Core.Models;
 
 namespace Copier.App.Services;
@@ -22,7 +23,7 @@ public static class PasteItemFactory
             UpdatedAtMs = source.UpdatedAtMs,
             LastUsedAtMs = source.LastUsedAtMs,
             ItemType = ClipItemType.Text,
-            ContentHash = source.ContentHash,
+            ContentHash = ContentHasher.HashText(source.PlainText ?? ""),
             SourceApp = source.SourceApp,
             PreviewText = source.PreviewText,
             PlainText = source.PlainText,
