@@ -1320,6 +1320,7 @@ public partial class IslandWindow : Window
     private void Row_OnPreviewMouseLeftButtonDown(object? sender, MouseButtonEventArgs e)
     {
         _rowPressOrigin = e.GetPosition(this);
+        _suppressCardClickAfterPan = false;
     }
 
     private void Row_OnMouseLeftButtonUp(object? sender, MouseButtonEventArgs e)
