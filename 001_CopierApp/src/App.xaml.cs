@@ -305,6 +305,7 @@ namespace Copier.App
             if (!_hotkey.TryRegister(summonChord.ToNativeModifiers(), summonChord.ToVirtualKey(), 0xC0F1))
             {
                 AppDiag.Log("hotkey register FAILED err=" + _hotkey.LastError + " chord=" + summonChord.ToDisplayString());
+                var registerError = _hotkey.LastError;
                 // The default is retried only when the chosen chord is not already the default;
                 // short-circuit evaluation skips a second identical attempt.
                 var fellBackToDefault = !summonChord.Equals(HotkeyChord.DefaultSummon)
@@ -316,7 +317,7 @@ namespace Copier.App
                     _settings.SetSummonHotkey(HotkeyChord.DefaultSummon);
                     _settingsStore?.Save(_settings);
                     WpfMessageBox.Show(
-                        $"无法注册快捷键 {summonChord.ToDisplayString()}（可能被占用）。\n已回退为 Alt+V。可在设置中重新配置。\n错误码: {_hotkey.LastError}",
+                        $"无法注册快捷键 {summonChord.ToDisplayString()}（可能被占用）。\n已回退为 Alt+V。可在设置中重新配置。\n错误码: {registerError}",
                         "Copier",
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);
@@ -711,8 +712,9 @@ namespace Copier.App
                 AppDiag.Log("hotkey rebind FAILED err=" + _hotkey.LastError + " chord=" + chord.ToDisplayString());
                 // 回退旧 chord，保证仍能叫出台
                 var previous = _settings?.GetSummonHotkey() ?? HotkeyChord.DefaultSummon;
+                var rebindError = _hotkey.LastError;
                 _hotkey.TryRegister(previous.ToNativeModifiers(), previous.ToVirtualKey(), 0xC0F1);
-                return $"无法注册 {chord.ToDisplayString()}（错误 {_hotkey.LastError}）。可能被其他软件占用，请换一组。";
+                return $"无法注册 {chord.ToDisplayString()}（错误 {rebindError}）。可能被其他软件占用，请换一组。";
             }
 
             AppDiag.Log("hotkey rebind ok chord=" + chord.ToDisplayString());
