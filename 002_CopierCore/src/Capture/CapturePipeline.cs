@@ -243,13 +243,15 @@ public sealed class CapturePipeline : ICapturePipeline
                 var rawHtml = html;
                 if (string.IsNullOrWhiteSpace(rawHtml) && LooksLikeHtmlMarkup(plain))
                     rawHtml = plain;
-                // Oversized HTML is cut to half the byte limit, measured in chars. With 2 MiB,
-                // that keeps the first 1,048,576 chars.
+                // Oversized HTML is cut to at most half the byte limit, measured in chars, and
+                // further to the chars whose UTF-8 fits the byte limit. With 2 MiB, ASCII keeps
+                // the first 1,048,576 chars.
                 if (rawHtml is { } h && System.Text.Encoding.UTF8.GetByteCount(h) > _limits.MaxHtmlBytes)
                 {
                     var max = Math.Max(1, _limits.MaxHtmlBytes / 2);
-                    if (h.Length > max)
-                        rawHtml = h[..max];
+                    System.Text.Unicode.Utf8.FromUtf16(h.AsSpan(0, Math.Min(h.Length, max)),
+                        new byte[_limits.MaxHtmlBytes], out var fits, out _, isFinalBlock: false);
+                    rawHtml = h[..fits];
                     flags |= CaptureFlags.TruncatedHtml;
                 }
 
