@@ -41,8 +41,8 @@ public sealed class ClipboardListener : IDisposable
     /// </summary>
     private const int WmClipboardRetry = 1101;
     /// <summary>
-    /// Held in a field so the delegate behind the native window procedure pointer is not
-    /// garbage-collected while the window exists.
+    /// This listener's window procedure; the shared class procedure routes its window's messages
+    /// here while the window exists.
     /// </summary>
     private NativeMethods.WndProc? _wndProc;
     private uint _lastSequence;
@@ -60,6 +60,12 @@ public sealed class ClipboardListener : IDisposable
     private static bool _classRegistered;
     private static uint? _pngFormat;
     private static readonly object ClassLock = new();
+    /// <summary>
+    /// The class procedure lives as long as the process and hands each message to the listener
+    /// that owns the window, so every instance gets its own messages.
+    /// </summary>
+    private static readonly Dictionary<nint, NativeMethods.WndProc> WindowProcs = new();
+    private static readonly NativeMethods.WndProc ClassWndProc = RouteWndProc;
 
     public event Action<ClipboardSnapshot>? ClipboardChanged;
 
@@ -144,8 +150,7 @@ public sealed class ClipboardListener : IDisposable
 
     private void StartCore()
     {
-        // The delegate is created once and reused so the class's registered procedure pointer
-        // stays valid across restarts.
+        // The delegate is created once and reused across restarts.
         _wndProc ??= WndProc;
         EnsureWindowClass();
 
@@ -172,12 +177,22 @@ public sealed class ClipboardListener : IDisposable
             throw new InvalidOperationException($"CreateWindowEx for clipboard listener failed (err={err}).");
         }
 
+        lock (ClassLock)
+        {
+            WindowProcs[_hwnd] = _wndProc;
+        }
+
         if (!NativeMethods.AddClipboardFormatListener(_hwnd))
         {
             var err = Marshal.GetLastWin32Error();
             // The window is destroyed on listener failure so no orphan message window is left
             // behind.
             NativeMethods.DestroyWindow(_hwnd);
+            lock (ClassLock)
+            {
+                WindowProcs.Remove(_hwnd);
+            }
+
             _hwnd = IntPtr.Zero;
             throw new InvalidOperationException($"AddClipboardFormatListener failed (err={err}).");
         }
@@ -218,6 +233,11 @@ public sealed class ClipboardListener : IDisposable
             {
             }
 
+            lock (ClassLock)
+            {
+                WindowProcs.Remove(_hwnd);
+            }
+
             _hwnd = IntPtr.Zero;
         }
 
@@ -245,6 +265,19 @@ public sealed class ClipboardListener : IDisposable
         }
 
         return NativeMethods.DefWindowProcW(hWnd, msg, wParam, lParam);
+    }
+
+    private static nint RouteWndProc(nint hWnd, uint msg, nint wParam, nint lParam)
+    {
+        NativeMethods.WndProc? proc;
+        lock (ClassLock)
+        {
+            WindowProcs.TryGetValue(hWnd, out proc);
+        }
+
+        return proc is not null
+            ? proc(hWnd, msg, wParam, lParam)
+            : NativeMethods.DefWindowProcW(hWnd, msg, wParam, lParam);
     }
 
     private void OnClipboardUpdate(bool isRetry = false)
@@ -285,7 +318,12 @@ public sealed class ClipboardListener : IDisposable
             case SnapshotReadResult.Busy:
                 // 另一进程正占用剪贴板：_lastSequence 保持旧值，
                 // 并非「放弃本次」，而是稍后重试同一序列号。
-                ScheduleBusyRetry(seq);
+                // Under the gate, so a Stop or Dispose on another thread can't miss the new timer.
+                lock (_gate)
+                {
+                    ScheduleBusyRetry(seq);
+                }
+
                 break;
         }
     }
@@ -591,7 +629,9 @@ public sealed class ClipboardListener : IDisposable
             sb.Clear();
             // PERF：必要时用同一缓冲区扩容后重试，避免每个文件都再次调用
             // DragQueryFile(NULL) 与新建的 StringBuilder。
-            if (NativeMethods.DragQueryFile(h, i, sb, (uint)sb.Capacity) == 0)
+            // A path that fills the buffer may have been cut, so it is read again at full length.
+            var copied = NativeMethods.DragQueryFile(h, i, sb, (uint)sb.Capacity);
+            if (copied == 0 || copied >= sb.Capacity - 1)
             {
                 var required = NativeMethods.DragQueryFile(h, i, null, 0);
                 // The required length leaves out the terminating null, hence the +1.
@@ -939,11 +979,10 @@ public sealed class ClipboardListener : IDisposable
                 return;
             }
 
-            _wndProc ??= WndProc;
             var wc = new NativeMethods.WNDCLASS
             {
                 style = 0,
-                lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_wndProc),
+                lpfnWndProc = Marshal.GetFunctionPointerForDelegate(ClassWndProc),
                 cbClsExtra = 0,
                 cbWndExtra = 0,
                 hInstance = NativeMethods.GetModuleHandle(null),
@@ -967,7 +1006,6 @@ public sealed class ClipboardListener : IDisposable
                 }
             }
 
-            // The class keeps the procedure pointer from the first instance that registered it.
             _classRegistered = true;
         }
     }
