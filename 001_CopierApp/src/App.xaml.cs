@@ -37,6 +37,7 @@ namespace Copier.App
         private SettingsWindow? _settingsWindow;
         private IDisposable? _repoDisposable;
         private BlobStore? _blobs;
+        private string? _sessionBlobDir;
         private string _dataDir = string.Empty;
         private string _defaultDataDir = string.Empty;
         private string _dataDirStatus = string.Empty;
@@ -563,6 +564,8 @@ namespace Copier.App
                 "CopierSessionBlobs",
                 System.Guid.NewGuid().ToString("N"));
             _blobs = new BlobStore(sessionDir);
+            // Deleted in OnExit, since session-only history is lost on exit.
+            _sessionBlobDir = sessionDir;
 
             var choice = WpfMessageBox.Show(
                 (attempt.Report.UserMessageZh ?? "Unable to create local history database.")
@@ -798,6 +801,17 @@ namespace Copier.App
             _shell?.Dispose();
             _lifetime?.Dispose();
             _repoDisposable?.Dispose();
+            if (_sessionBlobDir is not null)
+            {
+                try
+                {
+                    System.IO.Directory.Delete(_sessionBlobDir, recursive: true);
+                }
+                catch
+                {
+                }
+            }
+
             _focusKeeper?.Clear();
             try
             {

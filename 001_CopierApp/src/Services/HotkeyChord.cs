@@ -198,7 +198,8 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
         Key.Escape => "Esc",
         Key.Enter => "Enter",
         Key.Tab => "Tab",
-        Key.OemPlus => "+",
+        // "+" separates the parts, so the plus key is named in words that Parse reads back.
+        Key.OemPlus => "Plus",
         Key.OemMinus => "-",
         _ => key.ToString(),
     };
@@ -213,6 +214,8 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
         if (p.Equals("Space", StringComparison.OrdinalIgnoreCase)) { key = Key.Space; return true; }
         if (p.Equals("Esc", StringComparison.OrdinalIgnoreCase) || p.Equals("Escape", StringComparison.OrdinalIgnoreCase)) { key = Key.Escape; return true; }
         if (p.Equals("Enter", StringComparison.OrdinalIgnoreCase) || p.Equals("Return", StringComparison.OrdinalIgnoreCase)) { key = Key.Enter; return true; }
+        if (p.Equals("Plus", StringComparison.OrdinalIgnoreCase)) { key = Key.OemPlus; return true; }
+        if (p == "-") { key = Key.OemMinus; return true; }
 
         if (p.Length == 1)
         {

@@ -253,14 +253,13 @@ public sealed class IslandMotionService
         }
         finally
         {
-            // Clears the held animation clocks. Without this, FillBehavior.HoldEnd would keep
-            // overriding the local values set below.
-            StopClocks(target, out scale, out ty);
-
-            // On cancellation the values are left where they stopped, so the next Play call can
-            // start from the current position.
+            // On cancellation the element is left alone: the cancellation already removed this
+            // run's animations, and the Play call that cancelled it owns the clocks and IsBusy now.
             if (!ct.IsCancellationRequested)
             {
+                // Clears the held animation clocks. Without this, FillBehavior.HoldEnd would keep
+                // overriding the local values set below.
+                StopClocks(target, out scale, out ty);
                 scale.ScaleX = toScale;
                 scale.ScaleY = toScale;
                 ty.Y = toY;
@@ -269,9 +268,8 @@ public sealed class IslandMotionService
                 // below it.
                 if (open)
                     target.Opacity = 1;
+                IsBusy = false;
             }
-
-            IsBusy = false;
         }
     }
 

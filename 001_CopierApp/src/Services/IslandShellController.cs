@@ -30,6 +30,8 @@ public sealed class IslandShellController : IDisposable
 
     private IslandWindow? _island;
     private bool _isPasting;
+    /// <summary>Counts Show calls, so a hide whose close animation a reopen interrupted stands down.</summary>
+    private int _showGeneration;
 
     public IslandShellController(
         System.Windows.Threading.Dispatcher dispatcher,
@@ -156,6 +158,7 @@ public sealed class IslandShellController : IDisposable
 
     private async Task ShowAsync()
     {
+        _showGeneration++;
         try
         {
             EnsureSubsystemHealth();
@@ -305,6 +308,7 @@ public sealed class IslandShellController : IDisposable
         // Hiding is ignored while a paste is running, so a RequestHide raised by focus loss during
         // injection cannot close the island or undo paste state.
         if (_isPasting || _island is null) return;
+        var showGeneration = _showGeneration;
         _island.HoldDismiss();
         try
         {
@@ -314,7 +318,9 @@ public sealed class IslandShellController : IDisposable
                     ? IslandMotionStyle.TopMorph
                     : IslandMotionStyle.Follow;
                 try { await _motion.PlayCloseAsync(_island, style); }
-                catch (OperationCanceledException) { /* 重开 / 注入时打断，直接关 */ }
+                catch (OperationCanceledException) { /* 注入时打断，直接关 */ }
+                // A Show during the close animation has reopened the window; it stays open.
+                if (showGeneration != _showGeneration) return;
             }
             HideImmediate();
         }

@@ -32,7 +32,7 @@ public sealed class TrayService : IDisposable
 
         menu.Items.Add(Loc.T("Tray.Settings"), null, (_, _) => SettingsRequested?.Invoke());
 
-        _pauseItem = new ToolStripMenuItem(Loc.T("Tray.Pause"))
+        _pauseItem = new ToolStripMenuItem(IsPaused ? Loc.T("Tray.Resume") : Loc.T("Tray.Pause"))
         {
             CheckOnClick = true,
             Checked = IsPaused
@@ -64,16 +64,20 @@ public sealed class TrayService : IDisposable
             ContextMenuStrip = menu
         };
 
-        _notify.DoubleClick += (_, _) => OpenRequested?.Invoke();
-        // DoubleClick also raises two MouseClick events, so a double left click can raise
-        // OpenRequested more than once.
+        // The first click of a left double click has already raised OpenRequested through
+        // MouseClick, so DoubleClick raises it only for the other buttons.
+        _notify.DoubleClick += (_, e) =>
+        {
+            if ((e as MouseEventArgs)?.Button != MouseButtons.Left)
+                OpenRequested?.Invoke();
+        };
         _notify.MouseClick += (_, e) =>
         {
             if (e.Button == MouseButtons.Left)
                 OpenRequested?.Invoke();
         };
 
-        // This subscription is never removed in Dispose.
+        // Dispose removes this subscription.
         Loc.LanguageChanged += ApplyLanguage;
 
         try
@@ -148,10 +152,12 @@ public sealed class TrayService : IDisposable
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                 g.DrawString("C", font, brush, new RectangleF(0, 0, 32, 32), sf);
             }
-            // GetHicon creates an unmanaged handle. The clone is returned and the wrapper around
-            // the handle is disposed.
-            var icon = System.Drawing.Icon.FromHandle(bmp.GetHicon());
-            try { return (Icon)icon.Clone(); } finally { icon?.Dispose(); }
+            // GetHicon creates an unmanaged handle that the FromHandle wrapper does not own. The
+            // clone, with its own handle, is returned; the wrapper is disposed and the handle
+            // destroyed.
+            var hicon = bmp.GetHicon();
+            var icon = System.Drawing.Icon.FromHandle(hicon);
+            try { return (Icon)icon.Clone(); } finally { icon?.Dispose(); Copier.Interop.NativeMethods.DestroyIcon(hicon); }
         }
         catch
         {
@@ -183,11 +189,15 @@ public sealed class TrayService : IDisposable
 
     public void Dispose()
     {
+        Loc.LanguageChanged -= ApplyLanguage;
         if (_notify is not null)
         {
             // If the icon is not hidden first, a stale icon can linger in the notification area.
             _notify.Visible = false;   // remove the icon before the process dies
+            // Disposing the NotifyIcon leaves its menu alone; the menu disposes its items.
+            var menu = _notify.ContextMenuStrip;
             _notify.Dispose();
+            menu?.Dispose();
             _notify = null;
         }
 

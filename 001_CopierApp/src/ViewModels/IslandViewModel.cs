@@ -162,11 +162,12 @@ public sealed class IslandViewModel : INotifyPropertyChanged
             // Out-of-range values clamp to the ends instead of wrapping. An empty list always
             // yields -1.
             var next = VisibleItems.Count == 0 ? -1 : Math.Clamp(value, 0, VisibleItems.Count - 1);
-            // Rows are rebuilt as new objects, so the flags are resynced even when the index
-            // itself did not move.
+            // Rows are rebuilt as new objects, so the flags and SelectedItem are resynced even when
+            // the index itself did not move.
             if (_selectedIndex == next)
             {
                 SyncSelectionFlags();
+                OnPropertyChanged(nameof(SelectedItem));
                 return;
             }
 

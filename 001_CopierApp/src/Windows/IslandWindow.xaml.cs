@@ -510,7 +510,7 @@ public partial class IslandWindow : Window
 
         // The offset is not clamped here; ScrollViewer clamps it itself. Marking the message
         // handled keeps it from reaching the default window procedure a second time.
-        MorphScroll.ScrollToHorizontalOffset(MorphScroll.HorizontalOffset - delta);
+        MorphScroll.ScrollToHorizontalOffset(MorphScroll.HorizontalOffset + delta);
         handled = true;
         return IntPtr.Zero;
     }
