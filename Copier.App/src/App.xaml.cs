@@ -761,7 +761,7 @@ namespace Copier.App
                 return "Tier: unknown";
             }
 
-            return _license.Tier == Core.Models.LicenseTier.LifetimeVip
+            return _license.Tier == Core.Models.LicenseTier.Lifetime
                 ? $"Tier: Lifetime VIP ({_license.MaxItems} items · up to 3 PCs)"
                 : $"Tier: Free ({_license.MaxItems} items)";
         }

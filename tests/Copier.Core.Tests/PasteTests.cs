@@ -75,7 +75,7 @@ public class PasteTests
     {
         var (pipeline, ports) = Create();
         var result = pipeline.Execute(Clips.Text("x", 1), () => FocusRestoreResult.Failed(
-            PasteFailureKind.TargetElevationMismatch, "UIPI", ctrlVSkipped: true));
+            PasteFailureKind.ElevatedTarget, "UIPI", ctrlVSkipped: true));
         Assert.Equal((PasteFailureKind.ElevatedTarget, "PF-ELEV"), (result.FailureKind, result.ErrorCode));
         Assert.Equal(0, ports.Injects);
         Assert.Single(ports.Written);
@@ -88,12 +88,12 @@ public class PasteTests
         ports.InjectOk = false;
         Assert.Equal(PasteFailureKind.InjectFailed, pipeline.Execute(Clips.Text("x", 1), FocusRestoreResult.Ok).FailureKind);
         Assert.Equal(PasteFailureKind.NoTargetWindow, pipeline.Execute(Clips.Text("x", 1),
-            () => FocusRestoreResult.Failed(PasteFailureKind.FocusNotVerified, "none")).FailureKind);
+            () => FocusRestoreResult.Failed(PasteFailureKind.NoTargetWindow, "none")).FailureKind);
 
         ports.InjectOk = true;
         Assert.Equal(PasteFailureKind.NoInputFocus, pipeline.Execute(Clips.Text("x", 1),
             () => FocusRestoreResult.RestoredWithNoInputFocus("desktop")).FailureKind);
-        Assert.True(pipeline.Execute(Clips.Text("x", 1), () => new FocusRestoreResult { Restored = true, KindHint = PasteFailureKind.NoFocusedControl }).Success);
+        Assert.True(pipeline.Execute(Clips.Text("x", 1), () => new FocusRestoreResult { Restored = true, KindHint = PasteFailureKind.NoInputFocus }).Success);
     }
 
     [Fact]

@@ -92,14 +92,14 @@ namespace Copier.App.Services
             if (target == nint.Zero)
             {
                 return FocusRestoreResult.Failed(
-                    PasteFailureKind.FocusNotVerified,
+                    PasteFailureKind.NoTargetWindow,
                     "No previous foreground window was recorded.");
             }
 
             if (!NativeMethods.IsWindow(target))
             {
                 return FocusRestoreResult.Failed(
-                    PasteFailureKind.FocusNotVerified,
+                    PasteFailureKind.NoTargetWindow,
                     "Previous target window is no longer valid.");
             }
 
@@ -108,7 +108,7 @@ namespace Copier.App.Services
             if (ProcessIntegrity.TryIsTargetElevatedAboveSelf(target, out var elevated) && elevated)
             {
                 return FocusRestoreResult.Failed(
-                    PasteFailureKind.TargetElevationMismatch,
+                    PasteFailureKind.ElevatedTarget,
                     "Target integrity level higher than Copier (UIPI).",
                     ctrlVSkipped: true,
                     targetHadNoInputFocus: false);
@@ -122,12 +122,12 @@ namespace Copier.App.Services
             if (!FocusRestorer.TryRestore(target, out var detail))
             {
                 // Equivalent to probablyNoInput; either way a failed restore to a window without
-                // input focus is reported as NoFocusedControl, and only the shell case sets
+                // input focus is reported as NoInputFocus, and only the shell case sets
                 // targetHadNoInputFocus.
                 if (highConfidenceShell || (probablyNoInput && !highConfidenceShell))
                 {
                     return FocusRestoreResult.Failed(
-                        PasteFailureKind.NoFocusedControl,
+                        PasteFailureKind.NoInputFocus,
                         detail,
                         ctrlVSkipped: false,
                         targetHadNoInputFocus: highConfidenceShell);
@@ -153,7 +153,7 @@ namespace Copier.App.Services
                 return new FocusRestoreResult
                 {
                     Restored = true,
-                    KindHint = PasteFailureKind.NoFocusedControl,
+                    KindHint = PasteFailureKind.NoInputFocus,
                     HighConfidenceNoInputFocus = false,
                     Detail = detail,
                 };

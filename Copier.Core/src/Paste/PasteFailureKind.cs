@@ -14,16 +14,7 @@ public enum PasteFailureKind
     InjectFailed,
     RdpOrRemote,
     FileMissing,
-    FileChanged,
-
-    /// <summary>The focus keeper's name: no live target window was recorded.</summary>
-    FocusNotVerified = NoTargetWindow,
-
-    /// <summary>The focus keeper's name: the target runs above Copier's integrity level.</summary>
-    TargetElevationMismatch = ElevatedTarget,
-
-    /// <summary>The focus keeper's name: the target has no control that takes input.</summary>
-    NoFocusedControl = NoInputFocus
+    FileChanged
 }
 
 public enum PasteStage
