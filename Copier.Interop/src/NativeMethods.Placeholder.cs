@@ -6,5 +6,5 @@ public static class NativeMethodsPlaceholder
     /// A constant string only; this class holds no native declarations.
     /// </summary>
     public const string Notes =
-        "See NativeMethods.cs; docs/agents/windows.md and windows-platform-spec M0+.";
+        "See NativeMethods.cs.";
 }

@@ -4,7 +4,7 @@ using System.Windows.Input;
 
 namespace Copier.App.Services;
 
-/// <summary>Chord booking app-local (overlay) và global (sau này) — wording UX docs/15 §10c.</summary>
+/// <summary>Chord booking app-local (overlay) và global (sau này).</summary>
 public readonly struct HotkeyChord : IEquatable<HotkeyChord>
 {
     public static HotkeyChord DefaultSummon { get; } = new(ModifierKeys.Alt, Key.V);
@@ -136,7 +136,7 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
     /// </summary>
     public uint ToVirtualKey() => (uint)KeyInterop.VirtualKeyFromKey(Key);
 
-    /// <summary>Theo dõi global (docs/15 §10c): cần Alt/Ctrl/Win và tránh chord hệ thống.</summary>
+    /// <summary>Theo dõi global: cần Alt/Ctrl/Win và tránh chord hệ thống.</summary>
     public bool IsSafeForGlobalHotkey() => TryGetGlobalHotkeyBlockReason() is null;
 
     /// <summary>
@@ -154,7 +154,7 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
             && !Modifiers.HasFlag(ModifierKeys.Windows))
             return "need_mod";
 
-        // docs/15: không chọn chord dành cho Ctrl-chain paste.
+        // Không chọn chord dành cho Ctrl-chain paste.
         if (Modifiers == ModifierKeys.Control && Key is Key.V or Key.C)
             return "clipboard_cv";
 

@@ -10,7 +10,7 @@ public sealed class CaptureEvent
     public string? SourceApp { get; init; }
     public long OccurredAtMs { get; init; }
 
-    /// <summary>PNG 原图字节（MVP 仅 PNG）。</summary>
+    /// <summary>PNG 原图字节（仅 PNG）。</summary>
     public byte[]? ImagePngBytes { get; init; }
 
     /// <summary>

@@ -40,7 +40,7 @@ public sealed class HttpLicenseSeatClaimer : ILicenseSeatClaimer
             : DefaultApiBase;
     }
 
-    /// <summary>Only product origins may receive license codes (HC-005).</summary>
+    /// <summary>Only product origins may receive license codes.</summary>
     public static bool IsAllowlistedApiBase(string? apiBase)
     {
         if (!TryNormalizeApiBase(apiBase, out var normalized))

@@ -4,9 +4,9 @@ namespace Copier.Core.Licensing;
 
 public sealed class LicenseGate : ILicenseGate
 {
-    public const int FreeMaxItems = 10; // GP-V2-003: Free = 10 items (permanent)
+    public const int FreeMaxItems = 10; // Free = 10 items (permanent)
 
-    /// <summary>Product max when partner omits or sends invalid maxItems (Phase E: 1000).</summary>
+    /// <summary>Product max when partner omits or sends invalid maxItems (1000).</summary>
     public const int LifetimeDefaultMaxItems = 1000;
 
     public LicenseGate(LicenseTier tier = LicenseTier.Free, int? lifetimeMax = null)

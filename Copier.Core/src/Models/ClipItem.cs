@@ -11,7 +11,7 @@ public sealed class ClipItem
 
     /// <summary>
     /// Historical text capture: sha256 hex of <see cref="PlainText"/>.
-    /// Phase 1 image capture: <c>"v1:image:" + pixel_sha256_hex</c> (pixels only).
+    /// Image capture: sha256 hex of the PNG bytes.
     /// </summary>
     public required string ContentHash { get; init; }
 
@@ -61,7 +61,7 @@ public sealed class FileEntry
     public bool IsDirectory { get; init; }
 
     /// <summary>
-    /// Phase E2 — SHA-256 hex of the captured file bytes (regular files only).
+    /// SHA-256 hex of the captured file bytes (regular files only).
     /// Null for directories, links, or when capture could not read the file.
     /// Used by <c>FilePasteValidator</c> to detect "same path, different content".
     /// </summary>

@@ -1,7 +1,7 @@
 namespace Copier.Core.Paste;
 
 /// <summary>
-/// User-facing strings for <see cref="PasteFailureKind"/> values (plan REM-002 / REM-012).
+/// User-facing strings for <see cref="PasteFailureKind"/> values.
 /// </summary>
 public static class PasteFailureMessages
 {

@@ -4,7 +4,7 @@ namespace Copier.Core.Paste;
 
 /// <summary>
 /// Thin orchestration: clipboard write → focus restore (host callback) → inject (host callback).
-/// UI / native actions are injected so portfolio tests stay pure (W6-GATE-01, HC-013).
+/// UI / native actions are injected so tests stay pure.
 /// </summary>
 public sealed class PastePipeline
 {

@@ -8,7 +8,7 @@ public sealed class PasteResult
     public string? ErrorMessage { get; private init; }
     public PasteStage? FailedAt { get; private init; }
 
-    /// <summary>Structured failure for UX + logs (W6-GATE-03).</summary>
+    /// <summary>Structured failure for UX + logs.</summary>
     public PasteFailureKind FailureKind { get; private init; }
 
     /// <summary>Support-facing short code, e.g. PF-FOCUS.</summary>

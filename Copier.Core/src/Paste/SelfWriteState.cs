@@ -1,7 +1,7 @@
 namespace Copier.Core.Paste;
 
 /// <summary>
-/// Mute window after a paste-side clipboard write (FR-030 / AC-057).
+/// Mute window after a paste-side clipboard write.
 /// Hook update callbacks return immediately while <see cref="Armed"/> is true so
 /// the first callback may still see the old sequence number.
 /// </summary>
@@ -85,7 +85,7 @@ public sealed class SelfWriteState
                     && contentHash is not null
                     && !string.Equals(contentHash, ExpectedContentHash, StringComparison.OrdinalIgnoreCase))
                 {
-                    // external writer overlapped our seq — only clear after window expires.
+                    // External writer overlapped our seq — only clear after window expires.
                     if (!inWindow)
                     {
                         Clear();
