@@ -158,15 +158,15 @@ public sealed class CapturePipeline : ICapturePipeline
                 // An empty or null thumbnail simply leaves the thumb fields null.
                 if (_blobs is not null)
                 {
-                    var meta2 = _blobs.Put(png, "image", ".png");
-                    imageBlobId = meta2.Id;
-                    imageRel = meta2.RelativePath;
+                    var imageBlob = _blobs.Put(png, "image", ".png");
+                    imageBlobId = imageBlob.Id;
+                    imageRel = imageBlob.RelativePath;
                     var thumbBytes = _thumbs.CreateThumb(png, _limits.ThumbMaxEdge);
                     if (thumbBytes is { Length: > 0 })
                     {
-                        var tm = _blobs.Put(thumbBytes, "thumb", ".png");
-                        thumbBlobId = tm.Id;
-                        thumbRel = tm.RelativePath;
+                        var thumbBlob = _blobs.Put(thumbBytes, "thumb", ".png");
+                        thumbBlobId = thumbBlob.Id;
+                        thumbRel = thumbBlob.RelativePath;
                     }
                 }
 
@@ -179,7 +179,7 @@ public sealed class CapturePipeline : ICapturePipeline
             }
             case ClipItemType.Files:
             {
-                var distinctRaw = captureEvent.FilePaths!
+                var nonBlankCount = captureEvent.FilePaths!
                     .Select(p => (p ?? "").Trim())
                     .Where(p => p.Length > 0)
                     .Count();
@@ -187,7 +187,7 @@ public sealed class CapturePipeline : ICapturePipeline
                 // The count skips blank and whitespace paths, and only the trimmed, non-blank
                 // first MaxFilePaths entries are kept. At or under the limit, the raw list is
                 // passed through unchanged.
-                if (distinctRaw > _limits.MaxFilePaths)
+                if (nonBlankCount > _limits.MaxFilePaths)
                 {
                     rawPaths = rawPaths
                         .Select(p => (p ?? "").Trim())

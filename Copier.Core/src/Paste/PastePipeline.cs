@@ -32,8 +32,8 @@ public sealed class PastePipeline
     {
         ArgumentNullException.ThrowIfNull(item);
 
-        if (!HasPasteablePayload(item, out var nonePayload))
-            return PasteResult.Failed(PasteStage.Preparing, nonePayload);
+        if (!HasPasteablePayload(item, out var payloadFailure))
+            return PasteResult.Failed(PasteStage.Preparing, payloadFailure);
 
         SelfWrite.Arm(expectedSequence: null, expectedContentHash: item.ContentHash);
 

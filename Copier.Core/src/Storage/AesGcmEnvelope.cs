@@ -9,7 +9,7 @@ namespace Copier.Core.Storage;
 public static class AesGcmEnvelope
 {
     private const byte Version = 1;
-    private const int HeaderLength = MagicLength + 1 + NonceLength + TagLength;
+    internal const int HeaderLength = MagicLength + 1 + NonceLength + TagLength;
     private const int MagicLength = 8;
     private const int NonceLength = 12;
     private const int TagLength = 16;

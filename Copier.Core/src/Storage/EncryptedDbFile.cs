@@ -36,10 +36,10 @@ public static class EncryptedDbFile
         try
         {
             using var fs = File.OpenRead(path);
-            Span<byte> head = stackalloc byte[37];
-            // 37 bytes is the minimum header length checked here; shorter files never count as
+            Span<byte> head = stackalloc byte[AesGcmEnvelope.HeaderLength];
+            // The envelope header is the minimum length checked here; shorter files never count as
             // sealed.
-            return fs.Read(head) >= 37 && AesGcmEnvelope.IsSealed(head, AesGcmEnvelope.DbMagic);
+            return fs.Read(head) >= AesGcmEnvelope.HeaderLength && AesGcmEnvelope.IsSealed(head, AesGcmEnvelope.DbMagic);
         }
         catch
         {

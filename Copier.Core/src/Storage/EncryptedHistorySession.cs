@@ -20,7 +20,7 @@ public sealed class EncryptedHistorySession : IDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(workingDbPath);
         ArgumentException.ThrowIfNullOrWhiteSpace(encPath);
         ArgumentNullException.ThrowIfNull(masterKey);
-        if (masterKey.Length != 32) throw new ArgumentException("Master key must be 32 bytes.", nameof(masterKey));
+        if (masterKey.Length != MasterKeyStore.KeySizeBytes) throw new ArgumentException("Master key must be 32 bytes.", nameof(masterKey));
         _workingDbPath = workingDbPath;
         _encPath = encPath;
         // A private copy is kept so zeroing it later does not clear the caller's array.

@@ -29,7 +29,7 @@ public sealed class InMemoryHistoryRepository : IHistoryRepository
         // Pinned items without a PinOrder sort after every ordered pin, and ties go to the most
         // recently used.
         lock (_lock) return _items
-            .Where(i => i.IsPinned).Where(i => Ok(i, filter))
+            .Where(i => i.IsPinned).Where(i => MatchesFilter(i, filter))
             .OrderBy(i => i.PinOrder ?? int.MaxValue)
             .ThenByDescending(i => i.LastUsedAtMs)
             .ToList();
@@ -38,7 +38,7 @@ public sealed class InMemoryHistoryRepository : IHistoryRepository
     public IReadOnlyList<ClipItem> ListRecent(SearchFilter? filter = null)
     {
         lock (_lock) return _items
-            .Where(i => !i.IsPinned).Where(i => Ok(i, filter))
+            .Where(i => !i.IsPinned).Where(i => MatchesFilter(i, filter))
             .OrderByDescending(i => i.LastUsedAtMs)
             .ToList();
     }
@@ -58,7 +58,7 @@ public sealed class InMemoryHistoryRepository : IHistoryRepository
             // match.
             var q = query.Trim();
             return _items
-                .Where(i => Ok(i, filter)).Where(i =>
+                .Where(i => MatchesFilter(i, filter)).Where(i =>
                     (i.DisplayTitle?.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false) ||
                     (i.PreviewText?.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false) ||
                     (i.PlainText?.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false) ||
@@ -242,7 +242,7 @@ public sealed class InMemoryHistoryRepository : IHistoryRepository
     /// <summary>Delegates to <see cref="ContentHasher"/>.</summary>
     public static string HashText(string text) => ContentHasher.HashText(text);
 
-    private static bool Ok(ClipItem i, SearchFilter? f)
+    private static bool MatchesFilter(ClipItem i, SearchFilter? f)
     {
         f = SearchFilter.OrNull(f);
         return f is null || f.Matches(i);
