@@ -514,10 +514,9 @@ namespace Copier.App
                 // 按墙钟清理超期的非置顶条目。
                 if (retention is int days)
                 {
-                    var horizon = DateTimeOffset.UtcNow;
                     // The purge takes the current UTC time as the reference and the day count
                     // separately. Pinned items are never purged here.
-                    var purged = repo.PurgeExpiredNonPinned(horizon, days);
+                    var purged = repo.PurgeExpiredNonPinned(DateTimeOffset.UtcNow, days);
                     if (purged > 0)
                     {
                         AppDiag.Log($"retention: purged {purged} expired non-pinned (days={days})");

@@ -52,9 +52,8 @@ public readonly struct HotkeyChord : IEquatable<HotkeyChord>
 
         // Parts that are not recognised are ignored, and a later key part replaces an earlier one:
         // "Ctrl+A+B" gives Ctrl+B.
-        foreach (var raw in text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var p in text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            var p = raw.Trim();
             if (p.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) || p.Equals("Control", StringComparison.OrdinalIgnoreCase))
                 modifiers |= ModifierKeys.Control;
             else if (p.Equals("Alt", StringComparison.OrdinalIgnoreCase))

@@ -527,11 +527,10 @@ public sealed class IslandShellController : IDisposable
 
     private void TouchLastUsed(ClipItem item)
     {
-        var repo = _repo;
         // Builds an updated copy with the current Unix time in milliseconds. The upsert result is
         // ignored, so a failed write never fails a paste that has already succeeded.
         var upd = PasteItemFactory.TouchLastUsed(item, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        _ = repo.TryUpsert(upd, out _);
+        _ = _repo.TryUpsert(upd, out _);
     }
 
     private static string FormatPasteError(PasteResult result)

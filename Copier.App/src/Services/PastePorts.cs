@@ -62,8 +62,6 @@ public sealed class WindowsPasteInjectPort : IPasteInjectPort
 
     public bool TryInject(out string? error)
     {
-        var ok = SendInputPaste.TryPaste(_focus.PreviousForeground, out var sendError);
-        error = sendError;
-        return ok;
+        return SendInputPaste.TryPaste(_focus.PreviousForeground, out error);
     }
 }

@@ -201,8 +201,7 @@ public static class ThemeService
 
     private static void SetColor(ResourceDictionary r, string key, byte a, byte red, byte g, byte b)
     {
-        var color = Color.FromArgb(a, red, g, b);
-        r[key] = color;
+        r[key] = Color.FromArgb(a, red, g, b);
     }
 
     private static void SyncBrushes(ResourceDictionary r)

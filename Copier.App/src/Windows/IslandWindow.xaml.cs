@@ -733,9 +733,9 @@ public partial class IslandWindow : Window
     /// <summary>Ctrl+1..9 — paste the Nth visible row.</summary>
     private bool TryHandleQuickPaste(KeyEventArgs e)
     {
-        if (((Keyboard.Modifiers) & ModifierKeys.Control) != ModifierKeys.Control)
+        if ((Keyboard.Modifiers & ModifierKeys.Control) != ModifierKeys.Control)
             return false;
-        if (((Keyboard.Modifiers) & (ModifierKeys.Alt | ModifierKeys.Shift)) != 0)
+        if ((Keyboard.Modifiers & (ModifierKeys.Alt | ModifierKeys.Shift)) != 0)
             return false;
 
         var slot = e.Key switch

@@ -399,12 +399,10 @@ public sealed class ClipboardListener : IDisposable
         string? html = null;
         List<string>? files = null;
         byte[]? imgBytes = null;
-        int? imgW;
-        int? imgH;
+        int? imgW = null;
+        int? imgH = null;
         string? imgSrc = null;
-        bool imgOver;
-        imgW = imgH = null;
-        imgOver = false;
+        bool imgOver = false;
 
         // Failing to open after every attempt means another process holds the clipboard; this is
         // reported as Busy, not Empty.
@@ -707,8 +705,7 @@ public sealed class ClipboardListener : IDisposable
         // skips PNG.
         if (_pngFormat is null)
         {
-            var fmt = NativeMethods.RegisterClipboardFormat("PNG");
-            _pngFormat = fmt;
+            _pngFormat = NativeMethods.RegisterClipboardFormat("PNG");
         }
 
         if (_pngFormat is not null && _pngFormat.Value > 0 && NativeMethods.IsClipboardFormatAvailable(_pngFormat.Value))

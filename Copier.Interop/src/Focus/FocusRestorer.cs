@@ -53,10 +53,9 @@ public static class FocusRestorer
         // Best-effort: permit SetForegroundWindow from a non-foreground helper process.
         try
         {
-            var targetPid = 0u;
             // The return value is the thread id and is discarded; only the process id is used
             // here.
-            _ = NativeMethods.GetWindowThreadProcessId(hwnd, out targetPid);
+            _ = NativeMethods.GetWindowThreadProcessId(hwnd, out var targetPid);
             if (targetPid != 0)
             {
                 NativeMethods.AllowSetForegroundWindow(targetPid);
