@@ -6,7 +6,7 @@ namespace Copier.Core.Capture;
 
 public interface ICapturePipeline
 {
-    bool TryCapture(CaptureEvent clipboardEvent, out string? dropOrRejectReason);
+    bool TryCapture(CaptureEvent captureEvent, out string? dropOrRejectReason);
 }
 
 /// <summary>规范化 → 去噪 → 哈希 →（可选）blob 落盘 → 仓储 Upsert。</summary>
